@@ -81,7 +81,7 @@ typedef struct aris_context {
 
 static int log_enabled;
 
-EXPORT const char *aris_status_text(int status)
+static const char *status_text(int status)
 {
     switch (status) {
     case OK: return "Ok";
@@ -99,12 +99,22 @@ EXPORT const char *aris_status_text(int status)
     }
 }
 
-/* Writes the call's line to stderr while logging is on, and hands its status on. */
+/* Writes the call's line to stderr while logging is on, and hands its result on. */
+static const char *trace(const char *call, const char *result)
+{
+    if (log_enabled) fprintf(stderr, "aris: %s -> %s\n", call, result);
+    return result;
+}
+
 static int report(const char *call, int status)
 {
-    if (log_enabled) fprintf(stderr, "aris: %s -> %d %s\n", call, status, aris_status_text(status));
+    char line[64];
+    snprintf(line, sizeof line, "%d %s", status, status_text(status));
+    trace(call, line);
     return status;
 }
+
+EXPORT const char *aris_status_text(int status) { return trace("aris_status_text", status_text(status)); }
 
 /* Keeps the message that aris_context_last_error returns; called with the lock held. */
 static int fail(ctx *c, int status, const char *format, ...)
@@ -157,13 +167,13 @@ static void halt(ctx *c, int cut)
         pthread_join(worker, NULL);
 }
 
-EXPORT const char *aris_sdk_version(void)
-{
-    report("aris_sdk_version", OK);
-    return "1.0.0-stub";
-}
+EXPORT const char *aris_sdk_version(void) { return trace("aris_sdk_version", "1.0.0-stub"); }
 
-EXPORT int aris_c_api_version(void) { return report("aris_c_api_version", 1); }
+EXPORT int aris_c_api_version(void)
+{
+    trace("aris_c_api_version", "1");
+    return 1;
+}
 
 EXPORT void aris_set_log_enabled(int enabled)
 {
@@ -179,7 +189,7 @@ EXPORT ctx *aris_context_create(void)
     return c;
 }
 
-EXPORT const char *aris_context_last_error(ctx *c) { return c->error; }
+EXPORT const char *aris_context_last_error(ctx *c) { return trace("aris_context_last_error", c->error); }
 
 /* The light source's narrow emission lines: nm, and counts per us at gain 1. */
 static const double lines[][2] = { { 435.8, 6 }, { 546.1, 9 }, { 656.3, 5 }, { 763.5, 7 }, { 912.3, 4 } };

@@ -70,17 +70,17 @@ public class AcquisitionTests
         using var spectrometer = Connected();
         var batches = new ConcurrentQueue<BatchReceivedEventArgs>();
         spectrometer.BatchReceived += (_, e) => batches.Enqueue(e);
-        spectrometer.StartBatchMeasurement(1000, collections: 30);
+        spectrometer.StartBatchMeasurement(2000, collections: 60);
         WaitFor(() => spectrometer.GetDeviceStatus(1).AvailableSpectra > 0);
         WaitFor(() => !spectrometer.IsMeasuring);
         Assert.Equal(0, spectrometer.GetDeviceStatus(1).AvailableSpectra);
         Assert.Equal(2, batches.Count);
         foreach (var batch in batches)
         {
-            Assert.Equal(30, batch.FrameCount);
+            Assert.Equal(60, batch.FrameCount);
             Assert.Equal(batch.Wavelengths.Length, batch.PixelCount);
-            Assert.Equal(batch.Frames.Skip(batch.PixelCount * 29), batch.GetFrame(29));
-            Assert.Throws<ArgumentOutOfRangeException>(() => batch.GetFrame(30));
+            Assert.Equal(batch.Frames.Skip(batch.PixelCount * 59), batch.GetFrame(59));
+            Assert.Throws<ArgumentOutOfRangeException>(() => batch.GetFrame(60));
         }
     }
 

@@ -126,10 +126,16 @@ static int fail(ctx *c, int status, const char *format, ...)
     return status;
 }
 
+/* OK once connected, else NotConnected; called with the lock held. */
+static int connection(ctx *c)
+{
+    return c->connected ? OK : fail(c, NOT_CONNECTED, "not connected: call aris_connect first");
+}
+
 /* The device at index, once connected; called with the lock held. */
 static int find(ctx *c, int index, device **d)
 {
-    if (!c->connected) return fail(c, NOT_CONNECTED, "not connected: call aris_connect first");
+    if (!c->connected) return connection(c);
     if (index < 0 || index >= c->count)
         return fail(c, INVALID_ARGUMENT, "device index %d out of range (%d devices)", index, c->count);
     *d = &c->dev[index];
@@ -331,7 +337,7 @@ EXPORT void aris_context_destroy(ctx *c)
 EXPORT int aris_get_device_count(ctx *c, int *count)
 {
     pthread_mutex_lock(&c->lock);
-    int status = c->connected ? OK : fail(c, NOT_CONNECTED, "not connected: call aris_connect first");
+    int status = connection(c);
     *count = c->count;
     pthread_mutex_unlock(&c->lock);
     return report("aris_get_device_count", status);
@@ -382,7 +388,7 @@ EXPORT int aris_get_wavelengths(ctx *c, int index, float *buffer, int capacity, 
 EXPORT int aris_set_trigger_mode(ctx *c, int mode)
 {
     pthread_mutex_lock(&c->lock);
-    int status = c->connected ? OK : fail(c, NOT_CONNECTED, "not connected: call aris_connect first");
+    int status = connection(c);
     if (status == OK && (mode < SOFTWARE || mode > FREE_RUN_EDGE))
         status = fail(c, INVALID_ARGUMENT, "trigger mode %d is not 0..2", mode);
     if (status == OK) c->trigger_mode = mode;
@@ -498,7 +504,7 @@ static int start(ctx *c, const char *call, spectrum_cb on_spectrum, batch_cb on_
     int status = OK;
     pthread_mutex_lock(&c->lock);
     if (!c->connected)
-        status = fail(c, NOT_CONNECTED, "not connected: call aris_connect first");
+        status = connection(c);
     else if ((!on_spectrum && !on_batch) || exposure_us <= 0 || averaging < 1 || delay_us < 0 || rounds < 1)
         status = fail(c, INVALID_ARGUMENT,
                       "callback %s, exposure %d us, averaging %d, delay %d us, count %d: need a callback, "
